@@ -1,0 +1,12 @@
+namespace GarvoVan.Domain.LLMChat.Ollama;
+
+public static class OllamaModelTypeExtension
+{
+    public static string GetApiName(OllamaModelType modelType) => modelType switch
+    {
+        OllamaModelType.Phi4Mini => "phi4-mini",
+        OllamaModelType.Qwen3Small => "qwen3:0.6b",
+        OllamaModelType.Gemma4Large => "gemma4:12b",
+        _ => throw new ArgumentOutOfRangeException(nameof(modelType))
+    };
+}
