@@ -20,6 +20,10 @@ namespace GarvoVan.Infrastructure.LLMs
             _httpClient = httpClientFactory.CreateClient("OllamaLocalAPI");
         }
 
+        // PLACEHOLDER
+        public Task<Result<OllamaChatResponse>> ProcessPrompt(UserChatRequest request, CancellationToken cancellationToken = default, string? systemPrompt = null, Func<ChatGenerationEvent, Task>? onProgress = null) => throw new NotImplementedException();
+        public Task<Result> CheckModel() => throw new NotImplementedException();
+
         private static Result<OllamaChatResponse> Answer(string content)
         {
             // Whitespace-only content is rejected too.

@@ -39,5 +39,5 @@ public interface IChatRepository
     /// <summary>
     /// Marks a generation complete or failed.
     /// </summary>
-    void Finish(Guid chatId, Guid requestId, int attemptVersion, string response, IReadOnlyList<DocumentSource> sources, string? error, bool interrupted = false);
+    void Finish(Guid chatId, Guid requestId, int attemptVersion, string response, IReadOnlyList<DocumentSource> sources, string? error = null, bool interrupted = false);
 }

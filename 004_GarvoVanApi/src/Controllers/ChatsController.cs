@@ -10,7 +10,7 @@ using System.Linq;
 
 namespace GarvoVan.Api.Controllers;
 
-public sealed record CreateChatRequest (bool UseDocuments = true, OllamaModelType ModelType = OllamaModelType.Model20B);
+public sealed record CreateChatRequest (bool UseDocuments = true, OllamaModelType ModelType = OllamaModelType.Phi4Mini);
 /// <summary>
 /// ExpectedVersion is the chat version the client last saw. It must be zero or more.
 /// </summary>

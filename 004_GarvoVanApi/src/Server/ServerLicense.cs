@@ -20,6 +20,8 @@ internal sealed class ServerLicense
  /// the SHA-256 hex of the prefixed id leaves the host.
  /// </summary>
  static string Device(){var raw=OperatingSystem.IsWindows()?Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography","MachineGuid",null) as string:File.ReadAllText("/etc/machine-id").Trim();if(!Guid.TryParse(raw,out var id)||id==Guid.Empty)throw new InvalidDataException("Не найден идентификатор хоста. Проверьте подключение /etc/machine-id.");return Convert.ToHexString(SHA256.HashData(Encoding.ASCII.GetBytes("GarvoVan/server-machine/v1/"+id.ToString("N"))));}
+ // PLACEHOLDER
+ internal static Task<int> Run(string[] args,string? dataPath)=>throw new NotImplementedException();
  internal void RequireValid()
  {
   // A missing file, malformed JSON or failed check all end in the throw below. Read errors and

@@ -4,6 +4,9 @@ namespace GarvoVan.Api.Server;
 
 internal static class ServerUserCommands
 {
+    // PLACEHOLDER
+    internal static int Run(string[] args, string? serverDataPath) => throw new NotImplementedException();
+
     internal static string ReadHidden(string prompt)
     {
         // The prompt and newline go to standard error, leaving standard output empty.

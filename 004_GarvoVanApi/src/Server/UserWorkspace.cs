@@ -23,7 +23,7 @@ internal sealed class UserWorkspace : IDisposable
         // instead.
         Semantic = new SemanticSearch (embeddings, index + ".vectors", options, takeOwnership: false);
         // Semantic search is handed to the index only when enabled.
-        Index = new LocalDocumentIndex (Documents, ocr, index, options.Enabled ? Semantic : null, takeOwnership: false);
+        Index = new LocalDocumentIndex (Documents, ocr, index, options.Enabled ? Semantic : null, exposeFolder: false);
     }
 
     public ChatDatabase Database { get; }

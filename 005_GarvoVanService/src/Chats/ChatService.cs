@@ -15,14 +15,14 @@ public sealed class ChatService : IChatService
     public ChatService(IChatRepository repository, IOllamaService model, Func<OllamaModelType[]> availableModels) { _repository = repository; _model = model; _availableModels = availableModels; }
     public IReadOnlyList<ChatSummary> List(bool archived) => _repository.List(archived);
     public ChatConversation Get(Guid id) => _repository.Get(id) ?? throw new ChatException(ChatError.NotFound, "Чат не найден.");
-    public ChatConversation Create(bool useDocuments, OllamaModelType modelType) { if (!Enum.IsDefined(modelType)) throw new ChatException(ChatError.Validation, "Неизвестная модель."); return _repository.Create(useDocuments, modelType); }
+    public ChatConversation Create(bool useDocuments, OllamaModelType modelType) { if (!Enum.IsDefined(modelType)) throw new ChatException(ChatError.InvalidRequest, "Неизвестная модель."); return _repository.Create(useDocuments, modelType); }
     public void Delete(Guid id, int expectedVersion) => _repository.Delete(id, expectedVersion);
     public ChatConversation Update(Guid id, int expectedVersion, string? title, bool? archived, OllamaModelType? modelType = null)
     {
-        if (title is not null && (string.IsNullOrWhiteSpace(title) || title.Trim().Length > 120)) throw new ChatException(ChatError.Validation, "Название должно содержать от 1 до 120 символов.");
+        if (title is not null && (string.IsNullOrWhiteSpace(title) || title.Trim().Length > 120)) throw new ChatException(ChatError.InvalidRequest, "Название должно содержать от 1 до 120 символов.");
         // Create checks only that the model is defined. Here it must also be among the currently
         // available models.
-        if (modelType is { } selectedModel && (!Enum.IsDefined(selectedModel) || !_availableModels().Contains(selectedModel))) throw new ChatException(ChatError.Validation, "Выбранная модель недоступна.");
+        if (modelType is { } selectedModel && (!Enum.IsDefined(selectedModel) || !_availableModels().Contains(selectedModel))) throw new ChatException(ChatError.InvalidRequest, "Выбранная модель недоступна.");
         return _repository.Update(id, expectedVersion, title?.Trim(), archived, modelType);
     }
 
@@ -31,7 +31,7 @@ public sealed class ChatService : IChatService
         // Length is checked before trimming, so surrounding whitespace counts toward the 32 000
         // limit.
         if (message.RequestId == Guid.Empty || string.IsNullOrWhiteSpace(message.Content) || message.Content.Length > 32_000 || message.ExpectedVersion < 0)
-            throw new ChatException(ChatError.Validation, "Введите сообщение длиной до 32 000 символов.");
+            throw new ChatException(ChatError.InvalidRequest, "Введите сообщение длиной до 32 000 символов.");
         // Cancellation is honoured before Begin, so nothing is recorded for an already cancelled
         // request.
         cancellationToken.ThrowIfCancellationRequested();
