@@ -21,7 +21,7 @@ internal sealed class ApiHost : IAsyncDisposable
             ["OllamaLocalAPI:BaseAPI"] = ollama,
         };
         foreach (var (key, value) in settings ?? new Dictionary<string, string?>()) overrides[key] = value;
-        App = Program.Build(new WebApplicationOptions { ContentRootPath = Root }, overrides, null, b => b.WebHost.UseTestServer());
+        App = Program.Build(new WebApplicationOptions { ContentRootPath = Root, ApplicationName = typeof(Program).Assembly.GetName().Name }, overrides, null, b => b.WebHost.UseTestServer());
         App.StartAsync().GetAwaiter().GetResult();
         Client = App.GetTestClient();
     }

@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using GarvoVan.Domain.Infrastructure;
@@ -20,9 +21,82 @@ namespace GarvoVan.Infrastructure.LLMs
             _httpClient = httpClientFactory.CreateClient("OllamaLocalAPI");
         }
 
-        // PLACEHOLDER
-        public Task<Result<OllamaChatResponse>> ProcessPrompt(UserChatRequest request, CancellationToken cancellationToken = default, string? systemPrompt = null, Func<ChatGenerationEvent, Task>? onProgress = null) => throw new NotImplementedException();
-        public Task<Result> CheckModel() => throw new NotImplementedException();
+        /// <summary>
+        /// Sends the chat to /api/chat: the system prompt first, then the turns (or the prompt as the
+        /// only user turn), an attached image on the last user turn. Streams only when onProgress is
+        /// given, passing each piece on as a delta. Ollama's faults become failures; the caller's
+        /// cancellation propagates.
+        /// </summary>
+        public async Task<Result<OllamaChatResponse>> ProcessPrompt(UserChatRequest request, CancellationToken cancellationToken = default, string? systemPrompt = null, Func<ChatGenerationEvent, Task>? onProgress = null)
+        {
+            var messages = new List<Dictionary<string, object>>();
+            if (!string.IsNullOrEmpty(systemPrompt))
+                messages.Add(new() { ["role"] = "system", ["content"] = systemPrompt });
+            foreach (var turn in request.Messages.Count > 0 ? request.Messages : [new ChatTurn { Content = request.Prompt ?? "" }])
+                messages.Add(new() { ["role"] = turn.Role, ["content"] = turn.Content });
+            if (request.Attachment is { Type: MessageAttachmentType.Image, Base64: { } image }
+                && messages.FindLast(message => Equals(message["role"], "user")) is { } last)
+                last["images"] = new[] { Convert.ToBase64String(image) };
+
+            var streaming = onProgress is not null;
+            var body = new Dictionary<string, object>
+            {
+                ["model"] = request.ModelType.GetApiName(),
+                ["messages"] = messages,
+                ["stream"] = streaming
+            };
+            var text = new StringBuilder();
+            try
+            {
+                await foreach (var reply in ReadReplies(body, streaming, cancellationToken))
+                {
+                    if (reply.Error is not null)
+                        return Result<OllamaChatResponse>.Failure($"Ollama сообщила об ошибке: {reply.Error}", "OllamaError");
+                    var piece = reply.Message?.Content;
+                    if (!string.IsNullOrEmpty(piece))
+                    {
+                        text.Append(piece);
+                        if (onProgress is not null) await onProgress(new ChatGenerationEvent("delta", piece));
+                    }
+                    // A reply that ends without done was cut short, so its text is not an answer.
+                    if (reply.Done == true) return Answer(text.ToString());
+                }
+            }
+            catch (HttpRequestException exception) when (exception.StatusCode is { } status)
+            {
+                return Result<OllamaChatResponse>.Failure($"Ollama ответила ошибкой {(int)status}. Проверьте, что модель {request.ModelType.GetApiName()} установлена, и повторите запрос.", "OllamaError");
+            }
+            catch (Exception exception) when (exception is HttpRequestException or IOException
+                                              || exception is OperationCanceledException && !cancellationToken.IsCancellationRequested)
+            {
+                // The HttpClient's own timeout surfaces as a cancellation the caller did not ask for.
+                return Result<OllamaChatResponse>.Failure("Не удалось связаться с Ollama. Проверьте, что она запущена, и повторите запрос.", "OllamaUnavailable");
+            }
+            catch (JsonException)
+            {
+                return Result<OllamaChatResponse>.Failure("Ollama вернула ответ в неизвестном формате. Повторите запрос.", "InvalidResponse");
+            }
+            return Result<OllamaChatResponse>.Failure("Ответ Ollama оборвался. Повторите запрос.", "InvalidResponse");
+        }
+
+        /// <summary>
+        /// Succeeds when /api/tags lists one of the chat models, an untagged name also as name:latest.
+        /// </summary>
+        public async Task<Result> CheckModel()
+        {
+            try
+            {
+                var tags = await _httpClient.GetFromJsonAsync<ModelTags>("/api/tags");
+                var installed = (tags?.Models ?? []).Select(model => model.Name).ToHashSet(StringComparer.Ordinal);
+                return Enum.GetValues<OllamaModelType>().Any(model => installed.Contains(model.GetApiName()) || installed.Contains(model.GetApiName() + ":latest"))
+                    ? Result.Success()
+                    : Result.Failure("В Ollama не установлена ни одна модель для чата.", "ModelNotInstalled");
+            }
+            catch (Exception exception) when (exception is HttpRequestException or OperationCanceledException or JsonException)
+            {
+                return Result.Failure("Не удалось связаться с Ollama. Проверьте, что она запущена.", "OllamaUnavailable");
+            }
+        }
 
         private static Result<OllamaChatResponse> Answer(string content)
         {
@@ -34,6 +108,9 @@ namespace GarvoVan.Infrastructure.LLMs
 
              return Result<OllamaChatResponse>.Success(new OllamaChatResponse(content));
           }
+
+        private sealed record ModelTags(ModelTag[]? Models);
+        private sealed record ModelTag(string Name);
 
         /// <summary>Формат одной строки ответа /api/chat (стрим) или целого объекта (без стрима).</summary>
         private sealed class OllamaReply
