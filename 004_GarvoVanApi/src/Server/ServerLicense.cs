@@ -20,8 +20,20 @@ internal sealed class ServerLicense
  /// the SHA-256 hex of the prefixed id leaves the host.
  /// </summary>
  static string Device(){var raw=OperatingSystem.IsWindows()?Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography","MachineGuid",null) as string:File.ReadAllText("/etc/machine-id").Trim();if(!Guid.TryParse(raw,out var id)||id==Guid.Empty)throw new InvalidDataException("Не найден идентификатор хоста. Проверьте подключение /etc/machine-id.");return Convert.ToHexString(SHA256.HashData(Encoding.ASCII.GetBytes("GarvoVan/server-machine/v1/"+id.ToString("N"))));}
- // PLACEHOLDER
- internal static Task<int> Run(string[] args,string? dataPath)=>throw new NotImplementedException();
+ /// <summary>
+ /// Runs license activate KEY: 0 once the receipt is stored, 1 with the refusal on standard error,
+ /// 2 on unknown usage.
+ /// </summary>
+ internal static async Task<int> Run(string[] args,string? dataPath)
+ {
+  if(args.Where(a=>!ServerUserCommands.IsSetting(a)).ToArray() is not ["license","activate",var key]){Console.Error.WriteLine("Использование: license activate КЛЮЧ [--Server:DataPath=ПАПКА]");return 2;}
+  dataPath=ServerUserCommands.DataPath(args,dataPath);
+  // An unreachable service or a timeout gives the unavailable message instead of a stack trace.
+  try{await new ServerLicense(dataPath).Activate(key,dataPath);}
+  catch(Exception e)when(e is HttpRequestException or TaskCanceledException){Console.Error.WriteLine("Сервис активации недоступен. Проверьте подключение и повторите.");return 1;}
+  catch(Exception e)when(e is InvalidOperationException or InvalidDataException){Console.Error.WriteLine(e.Message);return 1;}
+  Console.WriteLine("Серверный ключ активирован.");return 0;
+ }
  internal void RequireValid()
  {
   // A missing file, malformed JSON or failed check all end in the throw below. Read errors and
