@@ -223,7 +223,7 @@ public class Program
     /// <summary>
     /// Invalid settings give 400 and a refused change gives 409; only a saved change is logged.
     /// </summary>
-    private static IResult UpdateQueue(
+    internal static IResult UpdateQueue(
         ServerQueueSettings settings,
         ServerWorkQueue queue,
         HttpContext context,
@@ -238,7 +238,7 @@ public class Program
         return Results.Ok(status);
     }
 
-    private static async Task<IResult> ListServerModels(
+    internal static async Task<IResult> ListServerModels(
         IHttpClientFactory clients, CancellationToken cancel)
     {
         using var client = clients.CreateClient("OllamaLocalAPI");
