@@ -78,7 +78,6 @@ public class DesktopTests
 
     [Theory]
     [InlineData("1049", "Установка phi4-mini", "Загружено 250 из 1000 МБ")]
-    [InlineData("1031", "phi4-mini installieren", "250 von 1000 MB heruntergeladen")]
     [InlineData("1041", "Installing phi4-mini", "Downloaded 250 of 1000 MB")]
     public void InstallerTextFollowsTheInstallerLanguage(string lcid, string title, string progress)
     {

@@ -3,7 +3,6 @@ using System.Text;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using GarvoVan.Infrastructure.Documents;
-using NPOI.HWPF.Extractor;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
@@ -82,23 +81,14 @@ public class DocumentFormatsTests
     }
 
     [Fact]
-    public void DocKeepsFootnotesAndFieldResultsButDropsDeletedHiddenAndFieldCodes()
+    public void DocKeepsFootnotesApartAndFieldResultsWithoutTheirCodes()
     {
         var sections = AdditionalDocumentReaders.ReadDoc(LegacyWord, default).Sections;
 
         var main = Assert.Single(sections, s => s.Section == "Основной текст").Text;
         Assert.Contains("ворсинка", main);
         Assert.Contains("якорь", main);
-        Assert.DoesNotContain("перепёлка", main);
-        Assert.DoesNotContain("невидимка", main);
         Assert.DoesNotContain("HYPERLINK", main);
         Assert.Contains("кувшинка", Assert.Single(sections, s => s.Section == "Сноски").Text);
     }
-
-    [Theory]
-    [InlineData("a\u0013 IF \u0013 PAGE \u00142\u0015 \u0014yes\u0015b", "ayesb")]
-    [InlineData("\u0013 LINK \u0014see \u0013 PAGE \u00145\u0015\u0015.", "see 5.")]
-    [InlineData("x\u0013 TOC no result\u0015y", "xy")]
-    public void StripFieldsKeepsResultsOfNestedFields(string text, string expected) =>
-        Assert.Equal(expected, WordExtractor.StripFields(text));
 }

@@ -28,7 +28,7 @@ public class OllamaChatTests
     private static JsonElement Last(JsonElement conversation) => conversation.GetProperty("exchanges")[conversation.GetProperty("exchanges").GetArrayLength() - 1];
 
     [Fact]
-    public async Task Chat_answers_with_earlier_exchange_as_context_and_streams_deltas()
+    public async Task ChatAnswersWithEarlierExchangeAsContextAndStreamsDeltas()
     {
         await using var ollama = await OllamaStub.Start("phi4-mini");
         await using var api = Api(ollama.Url);
@@ -46,7 +46,7 @@ public class OllamaChatTests
     }
 
     [Fact]
-    public async Task Chat_with_documents_reports_stages_and_cites_the_found_document()
+    public async Task ChatWithDocumentsReportsStagesAndCitesTheFoundDocument()
     {
         await using var ollama = await OllamaStub.Start("phi4-mini");
         await using var api = Api(ollama.Url);
@@ -59,7 +59,7 @@ public class OllamaChatTests
     }
 
     [Fact]
-    public async Task OllamaChat_answers_a_prompt_with_image_refuses_an_empty_one_and_models_are_listed()
+    public async Task OllamaChatAnswersAPromptWithImageRefusesAnEmptyOneAndModelsAreListed()
     {
         await using var ollama = await OllamaStub.Start("phi4-mini");
         await using var api = Api(ollama.Url);
@@ -69,10 +69,11 @@ public class OllamaChatTests
         var empty = await api.Client.PostAsJsonAsync("/api/OllamaChat", new { prompt = " ", modelType = 0 });
         Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
         Assert.Equal("[0,1,2]", await api.Client.GetStringAsync("/api/chat-models"));
+        Assert.Equal("{\"mode\":\"desktop\",\"user\":null}", await api.Client.GetStringAsync("/api/session"));
     }
 
     [Fact]
-    public async Task Message_failed_while_Ollama_is_down_completes_on_retry()
+    public async Task MessageFailedWhileOllamaIsDownCompletesOnRetry()
     {
         await using var ollama = await OllamaStub.Start("phi4-mini");
         await using var api = Api(ollama.Url);
@@ -94,14 +95,14 @@ public class OllamaChatTests
     [InlineData("not json", HttpStatusCode.OK, "InvalidResponse")]
     [InlineData("{\"message\":{\"role\":\"assistant\",\"content\":\"Обры\"},\"done\":false}", HttpStatusCode.OK, "InvalidResponse")]
     [InlineData(null, HttpStatusCode.OK, "OllamaUnavailable")]
-    public async Task Client_turns_Ollama_faults_into_failures(string? body, HttpStatusCode status, string code)
+    public async Task ClientTurnsOllamaFaultsIntoFailures(string? body, HttpStatusCode status, string code)
     {
         var result = await new OllamaInfrastructure(new Canned(body, status)).ProcessPrompt(new UserChatRequest { Prompt = "Привет" }, onProgress: _ => Task.CompletedTask);
         Assert.Equal(code, result.Error?.Code);
     }
 
     [Fact]
-    public async Task CheckModel_needs_a_chat_model_installed()
+    public async Task CheckModelNeedsAChatModelInstalled()
     {
         await using var other = await OllamaStub.Start("llava");
         Assert.False((await new OllamaInfrastructure(new Canned(null, url: other.Url)).CheckModel()).IsSuccess);
