@@ -22,6 +22,17 @@ public class DocumentFormatsTests
     private static readonly byte[] CyrillicRtf = Encoding.ASCII.GetBytes(
         @"{\rtf1\ansi\ansicpg1251{\fonttbl{\f0 Arial;}}\pard\'cf\'f0\'e8\'e2\'e5\'f2 &amp;\par\pard \u1071?\u1073?\u1083?\u1086?\u1082?\u1086?\par}");
 
+    private static byte[] Odt(string text)
+    {
+        using var odt = new MemoryStream();
+        using (var zip = new ZipArchive(odt, ZipArchiveMode.Create))
+        using (var content = new StreamWriter(zip.CreateEntry("content.xml").Open()))
+            content.Write("<office:document-content xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" " +
+                "xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\" xmlns:draw=\"urn:oasis:names:tc:opendocument:xmlns:drawing:1.0\">" +
+                "<office:body><office:text>" + text + "</office:text></office:body></office:document-content>");
+        return odt.ToArray();
+    }
+
     [Fact]
     public async Task EveryFormatIsIndexedAndSearchableAndBrokenFilesBecomeIssues()
     {
@@ -38,15 +49,7 @@ public class DocumentFormatsTests
                 word.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(new Run(new Text("openxml cherry")))));
             Write("e.docx", docx.ToArray());
         }
-        using (var odt = new MemoryStream())
-        {
-            using (var zip = new ZipArchive(odt, ZipArchiveMode.Create))
-            using (var content = new StreamWriter(zip.CreateEntry("content.xml").Open()))
-                content.Write("<office:document-content xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" " +
-                    "xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\"><office:body><office:text>" +
-                    "<text:p>opendocument damson</text:p></office:text></office:body></office:document-content>");
-            Write("f.odt", odt.ToArray());
-        }
+        Write("f.odt", Odt("<text:p>opendocument damson</text:p>"));
         var pdf = new PdfDocumentBuilder();
         pdf.AddPage(595, 842).AddText("textlayer elderberry", 12, new PdfPoint(50, 700), pdf.AddStandard14Font(Standard14Font.Helvetica));
         Write("g.pdf", pdf.Build());
@@ -78,6 +81,14 @@ public class DocumentFormatsTests
         var text = Assert.Single(AdditionalDocumentReaders.ReadRtf(CyrillicRtf, default).Sections).Text;
 
         Assert.Equal("Привет &amp;\nЯблоко\n", text);
+    }
+
+    [Fact]
+    public void OdtParagraphInATextBoxIsReadOnceAsItsOwnLine()
+    {
+        var odt = Odt("<text:p>outer <draw:frame><draw:text-box><text:p>inner</text:p></draw:text-box></draw:frame>end</text:p>");
+
+        Assert.Equal("outer end\ninner\n", Assert.Single(AdditionalDocumentReaders.ReadOdt(odt, default).Sections).Text);
     }
 
     [Fact]

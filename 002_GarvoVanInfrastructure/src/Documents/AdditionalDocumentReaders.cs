@@ -132,9 +132,10 @@ internal static class AdditionalDocumentReaders
                 if (node is XText text) AppendChecked(text.Value.Replace('\r', ' ').Replace('\n', ' '));
                 else if (node is XElement e && !Ignored(e))
                 {
-                    // Note bodies are not spliced into the sentence here, but their own paragraphs
-                    // are still reached by the outer loop.
-                    if (e.Name == Text + "note") continue;
+                    // Note bodies and paragraphs nested in frames or text boxes are not spliced
+                    // into the sentence here, but their own paragraphs are still reached by the
+                    // outer loop.
+                    if (e.Name == Text + "note" || e.Name == Text + "p" || e.Name == Text + "h") continue;
                     if (e.Name == Text + "s")
                     {
                         // A missing count means one space; the bound keeps a crafted attribute

@@ -22,7 +22,7 @@ internal sealed class DocumentExtractionCache
         _root = Path.GetFullPath(folder);
         // Any change to OCR options, parser library versions, tools or language data changes these
         // settings and so every fingerprint.
-        _settings = JsonSerializer.Serialize(new { Version = 2, options, Language = Environment.GetEnvironmentVariable("TESSDATA_PREFIX"),
+        _settings = JsonSerializer.Serialize(new { Version = 3, options, Language = Environment.GetEnvironmentVariable("TESSDATA_PREFIX"),
             PdfPig = typeof(PdfDocument).Assembly.GetName().Version?.ToString(), OpenXml = typeof(WordprocessingDocument).Assembly.GetName().Version?.ToString(),
             Npoi = typeof(HWPFDocument).Assembly.GetName().Version?.ToString(),
             Rtf = typeof(ReasonableRTF.ConvertRtf).Assembly.GetName().Version?.ToString(),

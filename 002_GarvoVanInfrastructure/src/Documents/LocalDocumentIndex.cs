@@ -58,7 +58,8 @@ public sealed class LocalDocumentIndex : IDocumentIndex
         if (snapshot is not null) return snapshot;
         if (onIndexing is not null) await onIndexing();
         await RefreshCore(true, cancellationToken);
-        return Volatile.Read(in _snapshot)!;
+        // A file change applied since the refresh cleared the snapshot again, so it is rebuilt.
+        return Volatile.Read(in _snapshot) ?? await GetSnapshot(cancellationToken);
     }
 
     public Task<DocumentIndexStatus> Refresh(CancellationToken cancellationToken = default) => RefreshCore(false, cancellationToken);
