@@ -201,7 +201,7 @@ public class Program
             // Account administration and queue control are rights of the
             // reserved administrator account, not of any signed-in account.
             var administration = app.MapGroup("/api/admin")
-                .RequireAuthorization("ServerAdministrator");
+                .RequireAuthorization(ServerSecurity.AdminPolicy);
             administration.MapAdminUsers();
             administration.MapGet("/queue", (ServerWorkQueue queue) => queue.Status());
             administration.MapPut("/queue", UpdateQueue);

@@ -9,14 +9,14 @@ namespace GarvoVan.Api.Server;
 internal static class ServerDocumentFiles
 {
     /// <summary>Largest accepted request body.</summary>
-    private const int MaxBody = 21037056;
+    private const int MaxBody = LocalDocumentIndex.MaxFileBytes + 65536;
 
     internal static void MapServerDocuments(this WebApplication app)
     {
         var documents = app.MapGroup("/api/documents").RequireAuthorization();
         documents.MapGet("/files", ListFiles);
         documents.MapDelete("/files", RemoveFile);
-        // MaxBody is 65536 bytes above the 20971520-byte single-file cap checked in UploadFile.
+        // MaxBody is 65536 bytes above the single-file cap checked in UploadFile.
         documents.MapPost("/upload", UploadFile).WithMetadata(new RequestSizeLimitAttribute(MaxBody));
     }
 
@@ -96,9 +96,9 @@ internal static class ServerDocumentFiles
             // Duplicates match case-insensitively, so "A.pdf" and "a.pdf" cannot coexist.
             if (current.Any(f => f.FileName.Equals(posted.FileName, StringComparison.OrdinalIgnoreCase)))
                 return Results.Conflict();
-            // Limits: 20971520 bytes per file, at most 500 files (the 501st is refused), and
-            // 134217728 bytes in total including this upload.
-            if (posted.Length > 20971520L || current.Length >= 500 || current.Sum(f => f.Bytes) + posted.Length > 134217728L)
+            // The index's limits: bytes per file, number of files (one more is refused), and
+            // bytes in total including this upload.
+            if (posted.Length > LocalDocumentIndex.MaxFileBytes || current.Length >= LocalDocumentIndex.MaxFiles || current.Sum(f => f.Bytes) + posted.Length > LocalDocumentIndex.MaxTotalBytes)
                 return Results.StatusCode(StatusCodes.Status413PayloadTooLarge);
             var staged = Path.Combine(workspace.Staging, $"{Guid.NewGuid():N}.part");
             try

@@ -12,7 +12,7 @@ namespace GarvoVan.Infrastructure.Documents;
 
 /// <summary>
 /// Reads RTF, legacy Word and OpenDocument text into sections, enforcing the same
-/// 2,000,000-character limit as CheckLength.
+/// character limit as DocumentTextExtractor.
 /// </summary>
 internal static class AdditionalDocumentReaders
 {
@@ -141,7 +141,7 @@ internal static class AdditionalDocumentReaders
                         // A missing count means one space; the bound keeps a crafted attribute
                         // from allocating a huge string.
                         var count = (int?)e.Attribute(Text + "c") ?? 1;
-                        if (count is < 1 or > 2000000) throw new InvalidDataException("Invalid ODT whitespace count");
+                        if (count is < 1 or > DocumentTextExtractor.MaxTextCharacters) throw new InvalidDataException("Invalid ODT whitespace count");
                         CheckLength((long)output.Length + count);
                         AppendChecked(new string(' ', count));
                     }
@@ -166,8 +166,8 @@ internal static class AdditionalDocumentReaders
 
     private static void CheckLength(long length)
     {
-        // Exactly 2,000,000 characters is allowed; one more throws.
-        if (length > 2_000_000)
+        // Exactly MaxTextCharacters is allowed; one more throws.
+        if (length > DocumentTextExtractor.MaxTextCharacters)
             throw new DocumentExtractionException("Извлечённый текст превышает 2 млн символов. Разделите документ.");
     }
 }

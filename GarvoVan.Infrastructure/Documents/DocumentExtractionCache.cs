@@ -93,7 +93,7 @@ internal sealed class DocumentExtractionCache
             // A payload with warnings or over the extraction limit is never written, so one like
             // that is treated as unusable.
             return result?.Sections is { } && result.Warnings is { Count: 0 } && result.Sections.All(s => s is not null && s.Text is not null)
-                && result.Sections.Sum(s => (long)s.Text.Length) <= 2_000_000 ? result : null;
+                && result.Sections.Sum(s => (long)s.Text.Length) <= DocumentTextExtractor.MaxTextCharacters ? result : null;
         }
         catch (Exception e) when (e is SqliteException or IOException or UnauthorizedAccessException or JsonException) { return null; }
     }

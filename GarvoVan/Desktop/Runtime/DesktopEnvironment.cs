@@ -10,7 +10,7 @@ namespace GarvoVan.Desktop.Runtime;
 public static class DesktopEnvironment
 {
     /// <summary>
-    /// These ports must stay in step with the literals checked and passed in LocalRuntime.
+    /// These ports must stay in step with the ports LocalRuntime checks before it starts.
     /// </summary>
     public const string Chat="http://127.0.0.1:5174";
     public const string Ollama="http://127.0.0.1:12435";

@@ -41,7 +41,7 @@ public sealed class LocalRuntime:IAsyncDisposable
             RequireFreePort(5174);RequireFreePort(12435);
             string tools=Path.Combine(AppContext.BaseDirectory,"tools");
             var info=new ProcessStartInfo(Path.Combine(tools,"ollama","ollama.exe"),"serve"){UseShellExecute=false,CreateNoWindow=true};
-            info.Environment["OLLAMA_HOST"]="http://127.0.0.1:12435";
+            info.Environment["OLLAMA_HOST"]=DesktopEnvironment.Ollama;
             info.Environment["OLLAMA_MODELS"]=DesktopEnvironment.Models;info.Environment["OLLAMA_NO_CLOUD"]="1";
             // Set for this whole process, not just Ollama, so document OCR started from here sees
             // it.
@@ -55,7 +55,7 @@ public sealed class LocalRuntime:IAsyncDisposable
             {
                 if(ollama.HasExited)throw new IOException("Ollama завершила работу при запуске.");
                 // Polls every 250 ms for up to 45 s. A non-success status is retried as well.
-                try{using var response=await client.GetAsync("http://127.0.0.1:12435/api/tags",ready.Token);response.EnsureSuccessStatusCode();break;}
+                try{using var response=await client.GetAsync(DesktopEnvironment.Ollama+"/api/tags",ready.Token);response.EnsureSuccessStatusCode();break;}
                 catch(HttpRequestException){await Task.Delay(250,ready.Token);}
                 catch(OperationCanceledException) when(!ready.IsCancellationRequested){}
             }
