@@ -1,7 +1,6 @@
 using System.Security.Claims;
 using System.Threading.RateLimiting;
-using GarvoVan.Tools;
-using M = Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
 using Microsoft.AspNetCore.Http.Timeouts;
 using Microsoft.AspNetCore.Mvc;
@@ -10,8 +9,8 @@ namespace GarvoVan.Api.Server;
 
 /// <summary>Bounds concurrent server work globally and per account.</summary>
 internal sealed class ServerWorkQueue (
-    M.IConfiguration configuration,
-    Microsoft.Extensions.Hosting.IHostEnvironment environment,
+    IConfiguration configuration,
+    IHostEnvironment environment,
     IOptionsMonitorCache<RequestTimeoutOptions> timeoutCache) : IDisposable
 {
     /// <summary>
@@ -47,14 +46,14 @@ internal sealed class ServerWorkQueue (
             var old = current;
             current = new Limits (settings);
             // Drops the cached default timeout options so they are rebuilt on next use.
-            timeoutCache.TryRemove (Microsoft.Extensions.Options.Options.DefaultName);
+            timeoutCache.TryRemove (Options.DefaultName);
             // No admitted request can remain while holding the gate.
             old.Dispose ();
             return current.Status ();
         }
     }
 
-    public async Task Invoke (Microsoft.AspNetCore.Http.HttpContext context, Microsoft.AspNetCore.Http.RequestDelegate next)
+    public async Task Invoke (HttpContext context, RequestDelegate next)
     {
         // Endpoints without ServerWork bypass both limiters.
         var tracked = context.GetEndpoint ()?.Metadata.GetMetadata<ServerWorkAttribute> () is not null;
@@ -83,8 +82,8 @@ internal sealed class ServerWorkQueue (
     }
 
     static async Task Admit (
-        Microsoft.AspNetCore.Http.HttpContext context,
-        Microsoft.AspNetCore.Http.RequestDelegate next,
+        HttpContext context,
+        RequestDelegate next,
         string account,
         Limits limits)
     {
@@ -125,10 +124,10 @@ internal sealed class ServerWorkQueue (
         }
     }
 
-    static Task Busy (Microsoft.AspNetCore.Http.HttpContext context)
+    static Task Busy (HttpContext context)
     {
         context.Response.Headers.RetryAfter = "5";
-        return Microsoft.AspNetCore.Http.Results.Problem (
+        return Results.Problem (
             "Сервер занят. Повторите запрос позже.",
             statusCode: StatusCodes.Status429TooManyRequests,
             title: "ServerBusy").ExecuteAsync (context);

@@ -11,11 +11,11 @@ internal sealed class UserWorkspace : IDisposable
     internal UserWorkspace (string root, OcrOptions ocr, SemanticOptions options, HttpClient embeddings)
     {
         this.embeddings = embeddings;
-        Documents = System.IO.Directory.CreateDirectory (Path.Combine (root, "documents")).FullName;
-        Staging = System.IO.Directory.CreateDirectory (Path.Combine (root, "incoming")).FullName;
+        Documents = Directory.CreateDirectory (Path.Combine (root, "documents")).FullName;
+        Staging = Directory.CreateDirectory (Path.Combine (root, "incoming")).FullName;
         // Partial staging files left from before this workspace opened are removed.
-        foreach (var recovered in System.IO.Directory.EnumerateFiles (Staging, "*.part"))
-            System.IO.File.Delete (recovered);
+        foreach (var recovered in Directory.EnumerateFiles (Staging, "*.part"))
+            File.Delete (recovered);
         Database = new ChatDatabase (Path.Combine (root, "chats.db"));
         Database.Initialize ();
         var index = Path.Combine (root, "document-index.db");

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
 using GarvoVan.Domain.Documents;
-using GarvoVan.Tools;
 
 namespace GarvoVan.Infrastructure.Documents;
 
