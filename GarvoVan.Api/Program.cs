@@ -10,7 +10,7 @@ using GarvoVan.Infrastructure.Documents;
 using GarvoVan.Infrastructure.LLMs;
 using GarvoVan.Service.Chats;
 using GarvoVan.Service.LLMs;
-using System.Threading.RateLimiting;
+using Microsoft.AspNetCore.Http.Timeouts;
 
 namespace GarvoVan.Api;
 
@@ -68,9 +68,8 @@ public class Program
             builder.Services.AddSingleton<ServerWorkQueue>();
             builder.Services.AddRequestTimeouts();
             // Queued server work may run for its configured duration.
-            builder.Services.AddOptions<Microsoft.AspNetCore
-                .Http.Timeouts.RequestTimeoutOptions>()
-                .Configure<ServerWorkQueue>((by, queue) => by.DefaultPolicy =
+            builder.Services.AddOptions<RequestTimeoutOptions>()
+                .Configure<ServerWorkQueue>((timeouts, queue) => timeouts.DefaultPolicy =
                     new()
                     {
                         Timeout = TimeSpan.FromSeconds(
@@ -207,7 +206,7 @@ public class Program
             administration.MapPut("/queue", UpdateQueue);
         }
         // Ollama's /api/tags lists what the server has pulled; only those
-        // models are assignable to an agent.
+        // models can be chosen for a chat.
         if (server)
             app.MapGet("/api/chat-models", ListServerModels).RequireAuthorization();
         else
@@ -251,7 +250,7 @@ public class Program
             // Ordinal comparison, so model names must match exactly, including case.
             var pulled = (tags?.Models ?? []).Select(model => model.Name).ToHashSet(StringComparer.Ordinal);
             // Ollama names untagged installs explicitly as latest in /api/tags while
-            // agent config keeps the bare name users entered.
+            // the API names of the chat models are bare.
             return Results.Ok(Enum.GetValues<OllamaModelType>().Where(model =>
             {
                 var name = model.GetApiName();
