@@ -56,8 +56,7 @@ public sealed class ChatsController (IChatService chats, ILogger<ChatsController
     [ServerWork]
     public async Task<IActionResult> Send (Guid id, SendChatMessage request, CancellationToken cancellationToken)
     {
-        var result = await chats.Send (id, request, cancellationToken);
-        return Ok (result);
+        return Ok (await chats.Send (id, request, cancellationToken));
     }
 
     [HttpPost ("{id:guid}/messages/stream")]

@@ -21,8 +21,7 @@ public class DocumentsController: ControllerBase {
 	[ServerWork]
 	public async Task<IActionResult> Status(CancellationToken cancellationToken) {
 		try {
-			DocumentIndexStatus status = await index.GetStatus(cancellationToken);
-			return Ok(status);
+			return Ok(await index.GetStatus(cancellationToken));
 		} catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) {
 			return Problem(
 				"Не удалось прочитать папку документов. Проверьте Documents:Path и права доступа.",
@@ -42,8 +41,7 @@ public class DocumentsController: ControllerBase {
 			await semantic.Install(cancellationToken);
 			// Refresh runs only after a successful install, so the returned status is computed
 			// with the model in place.
-			DocumentIndexStatus status = await index.Refresh(cancellationToken);
-			return Ok(status);
+			return Ok(await index.Refresh(cancellationToken));
 		} catch (Exception exception) when (SemanticSearch.Unavailable(exception, cancellationToken)) {
 			return Problem(
 				"Не удалось загрузить модель поиска. Проверьте Ollama и подключение к интернету.",
@@ -55,8 +53,7 @@ public class DocumentsController: ControllerBase {
 	[ServerWork]
 	public async Task<IActionResult> Refresh(CancellationToken cancellationToken) {
 		try {
-			DocumentIndexStatus status = await index.Refresh(cancellationToken);
-			return Ok(status);
+			return Ok(await index.Refresh(cancellationToken));
 		} catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) {
 			return Problem(
 				"Не удалось обновить индекс. Проверьте папку документов. Предыдущий индекс сохранён.",

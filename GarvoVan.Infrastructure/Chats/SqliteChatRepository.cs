@@ -39,7 +39,7 @@ public sealed class SqliteChatRepository : IChatRepository
     {
         // id breaks ties between equal timestamps so the order is stable.
         using var cmd = ChatDatabase.Command(c, null, "SELECT id,title,use_documents,archived,version,created_at,updated_at,model_type FROM chats WHERE archived=$archived ORDER BY updated_at DESC,id;", ("$archived", archived));
-        using var r = cmd.ExecuteReader(); List<ChatSummary> items = []; while (r.Read()) items.Add(Summary(r)); return (IReadOnlyList<ChatSummary>)items;
+        using var r = cmd.ExecuteReader(); List<ChatSummary> items = []; while (r.Read()) items.Add(Summary(r)); return items;
     });
 
     static ChatConversation? Read(SqliteConnection connection, SqliteTransaction? transaction, Guid id)

@@ -225,9 +225,9 @@ internal static class DocumentTextExtractor
         AddPart(main.Document.Body, "Основной текст");
         var index = 0;
         // Headers are numbered from 1 in part order; the counter restarts for footers.
-        foreach (var part in main.HeaderParts) { var header = part.Header; AddPart(header, $"Верхний колонтитул {++index}"); }
+        foreach (var part in main.HeaderParts) AddPart(part.Header, $"Верхний колонтитул {++index}");
         index = 0;
-        foreach (var part in main.FooterParts) { var footer = part.Footer; AddPart(footer, $"Нижний колонтитул {++index}"); }
+        foreach (var part in main.FooterParts) AddPart(part.Footer, $"Нижний колонтитул {++index}");
         AddPart(main.FootnotesPart?.Footnotes, "Сноски");
         AddPart(main.EndnotesPart?.Endnotes, "Концевые сноски");
 

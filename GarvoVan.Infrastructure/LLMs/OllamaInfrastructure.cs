@@ -106,8 +106,8 @@ namespace GarvoVan.Infrastructure.LLMs
                     "Модель вернула пустой ответ. Попробуйте ещё раз.",
                     "EmptyResponse");
 
-             return Result<OllamaChatResponse>.Success(new OllamaChatResponse(content));
-          }
+            return Result<OllamaChatResponse>.Success(new OllamaChatResponse(content));
+        }
 
         private sealed record ModelTags(ModelTag[]? Models);
         private sealed record ModelTag(string Name);
@@ -129,7 +129,7 @@ namespace GarvoVan.Infrastructure.LLMs
             [EnumeratorCancellation] CancellationToken token)
         {
             // Инициализируем оба объекта в null — это позволяет проверять их перед finally
-            HttpRequestMessage? req = null; 
+            HttpRequestMessage? req = null;
             HttpResponseMessage? res = null;
 
             try
@@ -142,36 +142,33 @@ namespace GarvoVan.Infrastructure.LLMs
                 res = await _httpClient.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, token);
                 res.EnsureSuccessStatusCode();
 
-                // Oпределяем, выполнять ли какой-либо парсинг (без стриминга)
+                // Определяем, выполнять ли какой-либо парсинг (без стриминга)
                 if (!streaming)
                 {
                     // A JSON null body is treated as malformed, like a bad stream line.
-                    OllamaReply result = (await res.Content.ReadFromJsonAsync<OllamaReply>(token))
-                                         ?? throw new JsonException();
-                    yield return result;
-                    yield break; 
+                    yield return (await res.Content.ReadFromJsonAsync<OllamaReply>(token))
+                                 ?? throw new JsonException();
+                    yield break;
                 }
 
                 // Выполняем парсинг, если запрос выполнен в режиме стриминга
+                await using var stream = await res.Content.ReadAsStreamAsync(token);
+                using var reader = new StreamReader(stream);
+                string? line;
+
+                while ((line = await reader.ReadLineAsync(token)) != null)
                 {
-                    await using var stream = await res.Content.ReadAsStreamAsync(token);
-                    using var reader = new StreamReader(stream);
-                    string? line;
+                    token.ThrowIfCancellationRequested();
+                    if (string.IsNullOrWhiteSpace(line))
+                        continue;
 
-                    while ((line = await reader.ReadLineAsync(token)) != null)
-                    {
-                        token.ThrowIfCancellationRequested();
-                        if (string.IsNullOrWhiteSpace(line))
-                            continue;
+                    OllamaReply? item = JsonSerializer.Deserialize<OllamaReply>(line, JsonSerializerOptions.Web);
+                    // A line with neither done nor error counts as malformed; the exception
+                    // ends the enumeration and the finally block releases the response.
+                    if (item == null || (item.Done == null && item.Error == null))
+                        throw new JsonException();
 
-                        OllamaReply? item = JsonSerializer.Deserialize<OllamaReply>(line, JsonSerializerOptions.Web);
-                        // A line with neither done nor error counts as malformed; the exception
-                        // ends the enumeration and the finally block releases the response.
-                        if (item == null || (item.Done == null && item.Error == null))
-                            throw new JsonException();
-
-                        yield return item;
-                    }
+                    yield return item;
                 }
             }
             finally
@@ -183,7 +180,5 @@ namespace GarvoVan.Infrastructure.LLMs
                 req?.Dispose();
             }
         }
-
-
     }
 }
